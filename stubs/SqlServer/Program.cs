@@ -1,6 +1,6 @@
 // A stand-in for SQL Server that keeps its data in SQLite. It listens on 127.0.0.1 and speaks only
 // the part of TDS that System.Data.SqlClient uses for src/Program.cs: PRELOGIN, LOGIN7 (any login is
-// taken) and sp_executesql requests with VarChar, Int, BigInt and DateTime parameters.
+// taken), sp_executesql requests with VarChar, Int, BigInt and DateTime parameters, and transactions.
 // Usage: SqlServer [port, default 1433] [SQLite file, default ReleaseDb.sqlite]
 using System;
 using System.IO;
@@ -19,7 +19,8 @@ namespace SqlServerStandIn
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-            string connStr = "Data Source=" + (args.Length > 1 ? args[1] : "ReleaseDb.sqlite");
+            // Unpooled, so that closing a client's connection rolls back its open transaction.
+            string connStr = "Data Source=" + (args.Length > 1 ? args[1] : "ReleaseDb.sqlite") + ";Pooling=False";
             using (var db = new SqliteConnection(connStr))
             {
                 db.Open();
@@ -60,6 +61,7 @@ namespace SqlServerStandIn
                         if (type == 0x12) Send(net, PreloginReply());
                         else if (type == 0x10) Send(net, LoginReply());
                         else if (type == 0x03) Send(net, Rpc(db, msg));
+                        else if (type == 0x0E) Send(net, TransactionReply(db, msg));
                     }
                 }
                 catch (IOException)
@@ -129,6 +131,27 @@ namespace SqlServerStandIn
             w.Write(new byte[] { 1, 0x74, 0, 0, 0x04, (byte)(prog.Length / 2) });
             w.Write(prog);
             w.Write(new byte[] { 16, 0, 0, 0 });
+            WriteDone(w, 0xFD, 0, 0);
+            return ms.ToArray();
+        }
+
+        // A transaction manager request, after ALL_HEADERS: begin (5), commit (7) or rollback (8),
+        // run on SQLite. A client that goes away in a transaction has it rolled back with its connection.
+        static byte[] TransactionReply(SqliteConnection db, byte[] msg)
+        {
+            ushort request = BitConverter.ToUInt16(msg, BitConverter.ToInt32(msg, 0));
+            var cmd = db.CreateCommand();
+            cmd.CommandText = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK";
+            cmd.ExecuteNonQuery();
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            // ENVCHANGE 8 (begun) carries the new transaction descriptor, 9 (committed) and
+            // 10 (rolled back) the old one.
+            byte[] descriptor = { 8, 1, 0, 0, 0, 0, 0, 0, 0 };
+            w.Write(new byte[] { 0xE3, 11, 0, (byte)(request == 5 ? 8 : request == 7 ? 9 : 10) });
+            if (request != 5) w.Write((byte)0);
+            w.Write(descriptor);
+            if (request == 5) w.Write((byte)0);
             WriteDone(w, 0xFD, 0, 0);
             return ms.ToArray();
         }
