@@ -224,8 +224,12 @@ namespace ReleaseDbImport
             Console.WriteLine("Inserting Release : " + title);
 
             int releaseID = -1;
+            // The rows of a release are written in one transaction, committed only once every
+            // statement has gone through, so a release that fails partway leaves no rows.
+            SqlTransaction tTrans = conn.BeginTransaction();
             using (SqlCommand tCmd = conn.CreateCommand())
             {
+                tCmd.Transaction = tTrans;
                 if (minDateTime != DateTime.MinValue && maxDateTime != DateTime.MinValue)
                 {
                     tCmd.CommandText = "INSERT INTO releases (name, fileCount, nzb_name, insertedDate, minPostDate, maxPostDate) " +
@@ -322,6 +326,7 @@ namespace ReleaseDbImport
                 {
                     using (SqlCommand tCmd = conn.CreateCommand())
                     {
+                        tCmd.Transaction = tTrans;
                         tCmd.CommandText = "SELECT id FROM groups WHERE name = @GROUPNAME";
                         tCmd.Parameters.Add("@GROUPNAME", System.Data.SqlDbType.VarChar).Value = tGroup;
                         SqlDataReader dr = tCmd.ExecuteReader();
@@ -339,6 +344,7 @@ namespace ReleaseDbImport
                 {
                     using (SqlCommand tCmd = conn.CreateCommand())
                     {
+                        tCmd.Transaction = tTrans;
                         tCmd.CommandText = "INSERT INTO groups (name) VALUES(@GROUPNAME)" +
                                            ";SELECT @@IDENTITY AS 'identity'";
                         tCmd.Parameters.Add("@GROUPNAME", System.Data.SqlDbType.VarChar).Value = tGroup;
@@ -349,14 +355,14 @@ namespace ReleaseDbImport
 
                 using (SqlCommand tCmd = conn.CreateCommand())
                 {
+                    tCmd.Transaction = tTrans;
                     tCmd.CommandText = "INSERT INTO release_files (releaseID, name, groupID, fileNumber, totalParts, size) " +
                                        "VALUES(@REL_ID, @FILE_NAME, @GROUP_ID, @FILE_NUMBER, @TOTAL_PARTS, @SIZE)";
                     tCmd.Parameters.Add("@REL_ID", System.Data.SqlDbType.Int).Value = releaseID;
                     tCmd.Parameters.Add("@FILE_NAME", System.Data.SqlDbType.VarChar).Value = fileName;
                     tCmd.Parameters.Add("@GROUP_ID", System.Data.SqlDbType.Int).Value = groupID;
                     // An empty x-file-number or x-part-count makes the parse throw partway
-                    // through. The release row and any earlier file rows are already written by
-                    // then, because nothing wraps these statements in a transaction.
+                    // through, and the uncommitted release row and earlier file rows are dropped.
                     tCmd.Parameters.Add("@FILE_NUMBER", System.Data.SqlDbType.Int).Value = Int32.Parse(fileNumber);
                     tCmd.Parameters.Add("@TOTAL_PARTS", System.Data.SqlDbType.Int).Value = Int32.Parse(totalParts);
                     tCmd.Parameters.Add("@SIZE", System.Data.SqlDbType.Int).Value = totalFileSize;
@@ -366,16 +372,18 @@ namespace ReleaseDbImport
 
             using (SqlCommand tCmd = conn.CreateCommand())
             {
+                tCmd.Transaction = tTrans;
                 // The total size and posted date are only known after every file has been read, so
                 // they are written in a second step once the release row exists. A release with no
                 // date attribute on any file gets DateTime.MinValue, which is earlier than SQL
-                // DATETIME allows, so this update fails.
+                // DATETIME allows, so this update fails and the release is not committed.
                 tCmd.CommandText = "UPDATE releases SET size = @SIZE, postedDate = @POSTED WHERE id = @ID";
                 tCmd.Parameters.Add("@SIZE", System.Data.SqlDbType.BigInt).Value = totalSize;
                 tCmd.Parameters.Add("@POSTED", System.Data.SqlDbType.DateTime).Value = postDate;
                 tCmd.Parameters.Add("@ID", System.Data.SqlDbType.Int).Value = releaseID;
                 tCmd.ExecuteNonQuery();
             }
+            tTrans.Commit();
         }
 
         /// <summary>

@@ -83,6 +83,11 @@ namespace ReleaseDbImport.Tests
             WriteNzb("bad/noCountRelease.nzb.gz", "<meta type=\"title\">NoCount</meta>", FileNode("n1.rar", 1, 1700000100, 100));
             Assert.Contains("System.FormatException", Run(conn + "InputPath=bad/noCountRelease.nzb.gz\nOutputPath=store/nzb\n"));
             Assert.False(File.Exists(Path.Combine(dir, "store/nzb/NOC/OUN/TRE/noCountRelease.nzb.gz")));
+
+            // a release that fails at its last statement (no file date) leaves no rows behind
+            WriteNzb("bad/noDateRelease.nzb.gz", Meta("NoDate", 1), FileNode("d1.rar", 1, 1700000100, 100).Replace(" date=\"1700000100\"", ""));
+            Assert.Contains("SqlTypeException", Run(conn + "InputPath=bad/noDateRelease.nzb.gz\nOutputPath=store/nzb\n"));
+            Assert.Equal(new[] { "1|1" }, Rows("SELECT (SELECT count(*) FROM releases), (SELECT count(*) FROM release_files)"));
         }
 
         [Fact]
