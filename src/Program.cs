@@ -394,7 +394,7 @@ namespace ReleaseDbImport
         static private Dictionary<string, string> LoadConfig(string fileName)
         {
             Dictionary<string, string> tConfig = new Dictionary<string, string>();
-            StreamReader tRead = new StreamReader(fileName);
+            using StreamReader tRead = new StreamReader(fileName);
             string tData = tRead.ReadLine();
             while (tData != null)
             {
