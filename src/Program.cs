@@ -70,8 +70,7 @@ namespace ReleaseDbImport
                     diOutPath.Create();
                 }
 
-                string connStr = Config["ConnectionString"];
-                SqlConnection oConn = new SqlConnection(connStr);
+                SqlConnection oConn = new SqlConnection(Config["ConnectionString"]);
                 oConn.Open();
 
                 for (int i = 0; i < tFiles.Length; i++)
@@ -119,7 +118,6 @@ namespace ReleaseDbImport
                         // the store, the file is still copied so the store catches up.
                         if (!alreadyinDB)
                         {
-                            string rawData = "";
                             using (Stream Output = new MemoryStream())
                             {
                                 using (Stream Input = File.OpenRead(tFiles[i].FullName))
@@ -135,10 +133,8 @@ namespace ReleaseDbImport
 
                                     using (StreamReader sRead = new StreamReader(Output))
                                     {
-                                        // read the file
-                                        rawData = sRead.ReadToEnd();
-                                        // insert it in to the db
-                                        InsertNzbInfo(oConn, tFiles[i].Name, rawData);
+                                        // read the file and insert it in to the db
+                                        InsertNzbInfo(oConn, tFiles[i].Name, sRead.ReadToEnd());
                                     }
                                 }
                             }
@@ -257,8 +253,7 @@ namespace ReleaseDbImport
 
                 // SELECT @@IDENTITY returns a numeric value that comes back as decimal, so it is
                 // unboxed to decimal before narrowing to int.
-                decimal dec = (decimal)tCmd.ExecuteScalar();
-                releaseID = (int)dec;
+                releaseID = (int)(decimal)tCmd.ExecuteScalar();
             }
 
             // insert in the files
@@ -270,11 +265,10 @@ namespace ReleaseDbImport
             DateTime postDate = DateTime.MinValue;
             foreach (XmlNode n in fileNodes)
             {
-                XmlNodeList groupNode = n.SelectNodes("groups/group");
+                XmlNodeList groupNodes = n.SelectNodes("groups/group");
                 // Only the first group listed on each file is used. A file with no group element
-                // makes groupP null and throws.
-                XmlNode groupP = groupNode[0];
-                tGroup = groupP.InnerText;
+                // makes groupNodes[0] null and throws.
+                tGroup = groupNodes[0].InnerText;
 
                 string fileName = "";
                 if (n.Attributes["x-file-name"] != null)
@@ -300,8 +294,7 @@ namespace ReleaseDbImport
                 {
                     if (n.Attributes["date"] != null)
                     {
-                        string tDate = n.Attributes["date"].Value;
-                        postDate = minValidDate.AddSeconds(Int64.Parse(tDate));
+                        postDate = minValidDate.AddSeconds(Int64.Parse(n.Attributes["date"].Value));
                     }
                 }
 
@@ -348,8 +341,7 @@ namespace ReleaseDbImport
                         tCmd.CommandText = "INSERT INTO groups (name) VALUES(@GROUPNAME)" +
                                            ";SELECT @@IDENTITY AS 'identity'";
                         tCmd.Parameters.Add("@GROUPNAME", System.Data.SqlDbType.VarChar).Value = tGroup;
-                        decimal dec = (decimal)tCmd.ExecuteScalar();
-                        groupID = (int)dec;
+                        groupID = (int)(decimal)tCmd.ExecuteScalar();
                     }
                 }
 
