@@ -172,13 +172,13 @@ namespace ReleaseDbImport
             // The meta and file date values are read as seconds after 1970-01-01, counted from
             // that moment shifted to local time. For example, a value of 86400 gives 1970-01-02 at
             // the same local clock time.
-            DateTime minValidDate = new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime();
-            XmlNodeList ns = xmlDoc.SelectNodes("//nzb/head/meta");
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime();
+            XmlNodeList metaNodes = xmlDoc.SelectNodes("//nzb/head/meta");
             string title = "";
             string numFilesStr = "";
             string maxDate = null;
             string minDate = null;
-            foreach (XmlNode n in ns)
+            foreach (XmlNode n in metaNodes)
             {
                 if (n.Attributes["type"] != null)
                 {
@@ -209,12 +209,12 @@ namespace ReleaseDbImport
 
             if (maxDate != null)
             {
-                maxDateTime = minValidDate.AddSeconds(Int64.Parse(maxDate));
+                maxDateTime = unixEpoch.AddSeconds(Int64.Parse(maxDate));
             }
 
             if (minDate != null)
             {
-                minDateTime = minValidDate.AddSeconds(Int64.Parse(minDate));
+                minDateTime = unixEpoch.AddSeconds(Int64.Parse(minDate));
             }
 
             Console.WriteLine("Inserting Release : " + title);
@@ -294,7 +294,7 @@ namespace ReleaseDbImport
                 {
                     if (n.Attributes["date"] != null)
                     {
-                        postDate = minValidDate.AddSeconds(Int64.Parse(n.Attributes["date"].Value));
+                        postDate = unixEpoch.AddSeconds(Int64.Parse(n.Attributes["date"].Value));
                     }
                 }
 
